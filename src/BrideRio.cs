@@ -19,11 +19,8 @@ using System.Web.UI.WebControls.WebParts;
 
 using Microsoft.Win32;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Administration;
 
 namespace GalvoRix
 {
