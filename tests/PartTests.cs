@@ -61,7 +61,7 @@ public class PartTests
     [Fact]
     public void PageEndsInLicenseMessage()
     {
-        string html = Render(new BrideRio { RedirectURL = "http://example.com/", WebPartManager = new SPWebPartManager { DisplayMode = new SPWebPartDisplayMode { Name = "Browse" } } });
+        string html = Render(new BrideRio { RedirectURL = "http://example.com/" });
         Assert.Matches("(?s)Unable to render the web part.*<strong><u>Your trial license has expired.</u>", html);
     }
 
