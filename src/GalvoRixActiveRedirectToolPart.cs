@@ -112,6 +112,7 @@ namespace GalvoRix {
                 ctlADPassword = new TextBox() {
                       Text = MyWebPart.ADPassword
                     , Width = Unit.Pixel(150)
+                    , TextMode = TextBoxMode.Password
                     , ID = "ctlADPassword"
                 };
 
@@ -300,7 +301,11 @@ namespace GalvoRix {
             MyWebPart.RedirectCondition = ctlRedirectCondition.Text;
             MyWebPart.RedirectURL = ctlRedirectURL.Text;
             MyWebPart.ADUsername = ctlADUsername.Text;
-            MyWebPart.ADPassword = ctlADPassword.Text;
+            // A password box is sent to the browser empty, so it comes back empty unless retyped:
+            // an empty box keeps the saved password.
+            if (ctlADPassword.Text != "") {
+                MyWebPart.ADPassword = ctlADPassword.Text;
+            }
             MyWebPart.ADPath = ctlADPath.Text;
 
             // Emits the enabling script again, so the pane redrawn after Apply shows the saved

@@ -149,8 +149,10 @@ public class PartTests
             RedirectURL = "http://example.com/next", RedirectDelay = 7, ADPath = "LDAP://dir", ADUsername = "admin", ADPassword = "pw",
             SimpleCondUsers = "jdoe", SimpleCondADGroup = "Sales", SimpleCondSPGroup = "Members", RedirectCondition = "<where/>",
             ConditionType = BrideRio.ConditionTypeEnum.SimpleSP }));
-        foreach (string value in new[] { "http://example.com/next", "7", "LDAP://dir", "admin", "pw", "Sales", "Members" })
+        foreach (string value in new[] { "http://example.com/next", "7", "LDAP://dir", "admin", "Sales", "Members" })
             Assert.Contains("value=\"" + value + "\"", html);
+        Assert.Contains("type=\"password\" name=\"ctlADPassword\"", html);
+        Assert.DoesNotContain("pw", html);
         Assert.Contains("jdoe</textarea>", html);
         Assert.Contains("&lt;where/&gt;</textarea>", html);
         string box = Regex.Match(html, "value=\"Members\" name=\"(\\w+)\"").Groups[1].Value;
@@ -176,8 +178,10 @@ public class PartTests
         Assert.Equal(new object[] { "http://example.com/x", 0, "LDAP://dir", "admin", "pw", "jdoe", "Sales", "Members", "<where/>", BrideRio.ConditionTypeEnum.SimpleAD },
             new object[] { part.RedirectURL, part.RedirectDelay, part.ADPath, part.ADUsername, part.ADPassword, part.SimpleCondUsers, part.SimpleCondADGroup, part.SimpleCondSPGroup, part.RedirectCondition, part.ConditionType });
         boxes[1].Text = "-5";
+        boxes[4].Text = "";
         pane.ApplyChanges();
         Assert.Equal(-5, part.RedirectDelay);
+        Assert.Equal("pw", part.ADPassword);
     }
 
     [Fact]
