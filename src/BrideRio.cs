@@ -238,9 +238,7 @@ namespace GalvoRix
         {
             // The standard tool part comes first, followed by the product's own tool part.
             ToolPart[] toolparts = new ToolPart[2];
-            WebPartToolPart wptp = new WebPartToolPart();
-            CustomPropertyToolPart custom = new CustomPropertyToolPart();
-            toolparts[0] = wptp;
+            toolparts[0] = new WebPartToolPart();
             toolparts[1] = new GalvoRixActiveRedirectToolPart();
             return toolparts;
         }

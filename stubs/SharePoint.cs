@@ -127,6 +127,4 @@ namespace Microsoft.SharePoint.WebPartPages
     }
 
     public class WebPartToolPart : ToolPart { }
-
-    public class CustomPropertyToolPart : ToolPart { }
 }
