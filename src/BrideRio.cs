@@ -120,8 +120,8 @@ namespace GalvoRix
                     return uf.IsTrue(ADPath, ADUsername, ADPassword);
 
                 case ConditionTypeEnum.SimpleAD:
-                    string[] ret = ArkContext.Instance.GetADGroups(null, ADPath, ADUsername, ADPassword);
-                    foreach (string s in ret)
+                    string[] adGroups = ArkContext.Instance.GetADGroups(null, ADPath, ADUsername, ADPassword);
+                    foreach (string s in adGroups)
                     {
                         // Directory names are lowered and trimmed, but the configured name is only
                         // lowered. It must therefore be entered without surrounding spaces.
@@ -131,8 +131,8 @@ namespace GalvoRix
                     return false;
 
                 case ConditionTypeEnum.SimpleSP:
-                    SPGroupCollection spret = SPContext.Current.Web.CurrentUser.Groups;
-                    foreach (SPGroup spg in spret)
+                    SPGroupCollection spGroups = SPContext.Current.Web.CurrentUser.Groups;
+                    foreach (SPGroup spg in spGroups)
                     {
                         if (spg.Name.ToLower().Trim() == SimpleCondSPGroup.ToLower())
                             return true;
@@ -416,8 +416,8 @@ namespace GalvoRix
             {
                 case Condition.COND_AD_GROUP:
                     // Each adgroup condition does its own directory lookup.
-                    string[] ret = ArkContext.Instance.GetADGroups(null, ADPath, ADUsername, ADPassword);
-                    foreach (string s in ret)
+                    string[] adGroups = ArkContext.Instance.GetADGroups(null, ADPath, ADUsername, ADPassword);
+                    foreach (string s in adGroups)
                     {
                         if (s.ToLower() == ConditionParam)
                             return true;
